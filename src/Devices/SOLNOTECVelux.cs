@@ -251,11 +251,11 @@ namespace SOLNOTEC.Devices
             {
                 sl.onFrame = frame =>
                 {
-                    // Only the password confirmation is examined; its second byte is kept as state
+                    // Only the password confirmation is examined; its status byte is kept as state
                     // and the event is signalled, and every other frame is ignored.
                     if (VeluxFrame.parse(frame, out ushort type, out byte[] data))
-                        if (type == cPasswordEnterCfm && data.Length >= 2)
-                        { state = data[1]; evt.Set(); }
+                        if (type == cPasswordEnterCfm && data.Length >= 1)
+                        { state = data[0]; evt.Set(); }
                 };
                 tcp.onRx = sl.add;
                 // A connection failure, a send failure and five seconds without a confirmation all
@@ -508,14 +508,14 @@ namespace SOLNOTEC.Devices
                 lock (_nodeMap)
                 {
                     // A known ID reuses its device so the Simpl side keeps the same object across
-                    // rebuilds; a new node is stored in the map only after setInfo accepts it.
+                    // rebuilds; a new node is stored in the map only after configure accepts it.
                     isNew = !_nodeMap.TryGetValue(nodeId, out node);
                     if (isNew) node = new VeluxNode(this, nodeId) { onConsole = onConsole };
                 }
 
-                // When setInfo returns false the node is skipped: a new node never enters the map,
+                // When configure returns false the node is skipped: a new node never enters the map,
                 // and an existing one stays out of keep, so it is taken offline below.
-                if (!node.setInfo(orderId, name, entry[73], entry[3], entry[74] == 1, serial))
+                if (!node.configure(orderId, name, entry[73], entry[3], entry[74] == 1, serial))
                 {
                     onConsole?.Invoke(string.Format("CPLLCVELUX::Refresh({0}) skipping node {1} '{2}' order id {3}", "FuncName", nodeId, name, orderId));
                     continue;
@@ -523,7 +523,7 @@ namespace SOLNOTEC.Devices
                 node.Address = _host;
                 // Tilt is read from the parameter slot at 87 + 2 × TiltParameter, so a
                 // TiltParameter of 3 reads offsets 93 and 94.
-                node.setState(entry[84], VeluxFrame.u16(entry, 85), VeluxFrame.u16(entry, 87), VeluxFrame.u16(entry, 87 + 2 * node.TiltParameter));
+                node.ingest(entry[84], VeluxFrame.u16(entry, 85), VeluxFrame.u16(entry, 87), VeluxFrame.u16(entry, 87 + 2 * node.TiltParameter));
                 lock (_nodeMap) _nodeMap[nodeId] = node;
                 // keep holds device ID strings (node.ID), which is what the offline sweep compares
                 // against.
@@ -540,21 +540,21 @@ namespace SOLNOTEC.Devices
                 // cannot create two devices for one scene ID.
                 lock (_sceneMap) { isNew = !_sceneMap.TryGetValue(entry.Key, out scene); if (isNew) { scene = new VeluxScene(this, entry.Key, entry.Value) { onConsole = onConsole, Address = _host }; _sceneMap[entry.Key] = scene; } }
 
-                if (!isNew) scene.setName(entry.Value);     // renamed during a rebuild - keep the device
+                if (!isNew) scene.configureName(entry.Value);     // renamed during a rebuild - keep the device
                 keep.Add(scene.ID);
                 // Every listed scene is brought online and added to the update or add list, even
                 // when nothing about it changed.
-                scene.setOnline(true);
+                scene.reportAvailable(true);
                 (isNew ? add : upd).Add(scene);
             }
 
             // Devices no longer reported go offline.  New devices are announced between onBegin and
             // onEnd on the first pass, and thereafter only when new ones appear.
             foreach (VeluxNode node in Nodes)
-                if (!keep.Contains(node.ID) && node.setOnline(false)) upd.Add(node);
-            // A device is added to upd only when setOnline(false) returns true.
+                if (!keep.Contains(node.ID) && node.reportAvailable(false)) upd.Add(node);
+            // A device is added to upd only when reportAvailable(false) returns true.
             foreach (VeluxScene scene in Scenes)
-                if (!keep.Contains(scene.ID) && scene.setOnline(false)) upd.Add(scene);
+                if (!keep.Contains(scene.ID) && scene.reportAvailable(false)) upd.Add(scene);
 
             // For example, the first Refresh after Link with three nodes and no scenes raises
             // onBegin, three onAdd calls and onEnd; a later rebuild with no new IDs skips that
@@ -595,9 +595,9 @@ namespace SOLNOTEC.Devices
                 // disconnected and returns null.
                 _listed.Set();
 
-                // onUpdate is raised only for devices whose setOnline(false) returned true.
-                foreach (VeluxNode node in Nodes) if (node.setOnline(false)) onUpdate?.Invoke(node);
-                foreach (VeluxScene scene in Scenes) if (scene.setOnline(false)) onUpdate?.Invoke(scene);
+                // onUpdate is raised only for devices whose reportAvailable(false) returned true.
+                foreach (VeluxNode node in Nodes) if (node.reportAvailable(false)) onUpdate?.Invoke(node);
+                foreach (VeluxScene scene in Scenes) if (scene.reportAvailable(false)) onUpdate?.Invoke(scene);
             }
             catch(Exception ex)
             {
@@ -846,11 +846,11 @@ namespace SOLNOTEC.Devices
 
                     case cNodeInformationChangedNtf:     // rename
                         // The payload carries the node ID, then a 64-byte name at offset 1;
-                        // onUpdate fires only when setName returns true.
+                        // onUpdate fires only when configureName returns true.
                         if (data.Length >= 65)
                         {
                             VeluxNode node = FindNode(data[0]);
-                            if (node != null && node.setName(VeluxFrame.text(data, 1, 64)))
+                            if (node != null && node.configureName(VeluxFrame.text(data, 1, 64)))
                                 onUpdate?.Invoke(node);
                         }
                         break;
@@ -869,7 +869,7 @@ namespace SOLNOTEC.Devices
                                 // When byte 4 is zero, the 16-bit value at offset 5 becomes the
                                 // position; any other value there stores cPositionUnknown.
                                 ushort pos = data[4] == 0 ? VeluxFrame.u16(data, 5) : cPositionUnknown;
-                                if (node != null && node.setPosition(pos)) onUpdate?.Invoke(node);
+                                if (node != null && node.reportMain(pos)) onUpdate?.Invoke(node);
                             }
                         }
                         break;
@@ -896,8 +896,8 @@ namespace SOLNOTEC.Devices
             // Tilt comes from the parameter slot at 4 + 2 × TiltParameter, so a TiltParameter of 2
             // reads offsets 8 and 9.
             ushort t = node.TiltParameter > 0 ? VeluxFrame.u16(data, 4 + 2 * node.TiltParameter) : cPositionUnknown;     // F7FF = no tilt
-            // onUpdate is raised only when setState returns true.
-            if (node.setState(state, current, target, t)) onUpdate?.Invoke(node);
+            // onUpdate is raised only when ingest returns true.
+            if (node.ingest(state, current, target, t)) onUpdate?.Invoke(node);
         }
 
         /// <summary>
@@ -950,9 +950,9 @@ namespace SOLNOTEC.Devices
         internal void SetPosition(VeluxNode node, double value)
         {
             onConsole?.Invoke(string.Format("CPLLCVELUX::Position({0}) {1} = {2}", "FuncName", node.Name, value));
-            // The local position changes and onUpdate fires only after a confirmed command; later
-            // position notifications in Push overwrite it.
-            try { if (Command(node, VeluxFrame.raw(value), 0, 0x0000)) { node.setPosition(value); onUpdate?.Invoke(node); } }
+            // The node starts moving toward value and onUpdate fires only after a confirmed
+            // command; later position notifications in Push set its position.
+            try { if (Command(node, VeluxFrame.raw(value), 0, 0x0000)) { node.beginMove(value); onUpdate?.Invoke(node); } }
             catch(Exception ex) { onException?.Invoke("CPLLCVELUX::Position()", ex); }
         }
 
@@ -975,7 +975,7 @@ namespace SOLNOTEC.Devices
                 if (node.TiltParameter <= 0) return;     // not a tilt-type node - nothing to drive
                 // The main value is cPositionTarget, and the tilt goes into the node's
                 // TiltParameter slot; node.tilt is updated only after the gateway confirms.
-                if (Command(node, cPositionTarget, node.TiltParameter, VeluxFrame.rawTilt(value))) { node.tilt = VeluxNode.toTilt(value); onUpdate?.Invoke(node); }
+                if (Command(node, cPositionTarget, node.TiltParameter, VeluxFrame.rawTilt(value))) { node.tilt = VeluxNode.clamp(value); onUpdate?.Invoke(node); }
             }
             catch(Exception ex) { onException?.Invoke("CPLLCVELUX::Tilt()", ex); }
         }

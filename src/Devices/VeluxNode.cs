@@ -3,7 +3,7 @@
  * state and optional tilt. A node is created by number, then configure sets its type, model and
  * name. After that, ingest, reportMain and reportAvailable feed in gateway reports, and each
  * returns whether the visible state changed. User commands do nothing here beyond clamping and
- * tilt checks; they go to the owning SOLNOTECVelux device's velux and veluxTilt methods.
+ * tilt checks; they go to the owning SOLNOTECVelux device's SetPosition, Stop and SetTilt methods.
  */
 using System;
 using SOLNOTEC.BaseClass;
@@ -412,25 +412,24 @@ namespace SOLNOTEC.Devices {
     public override void setOpen() {
       onConsole?.Invoke("VeluxNode('" + Name + "').setOpen()");
       // 1.0 is fully open and 0.0 fully closed, the same scale as VeluxFrame.open.
-      mDevice.velux(this, 1.0);
+      mDevice.SetPosition(this, 1.0);
     }
 
     public override void setClose() {
       onConsole?.Invoke("VeluxNode('" + Name + "').setClose()");
-      mDevice.velux(this, 0.0);
+      mDevice.SetPosition(this, 0.0);
     }
 
     public override void setStop() {
       onConsole?.Invoke("VeluxNode('" + Name + "').setStop()");
-      // The overload without a position is the one used for stop.
-      mDevice.velux(this);
+      mDevice.Stop(this);
     }
 
     public override void setPosition(double value) {
       onConsole?.Invoke(string.Format(
         "VeluxNode('{0}').setPosition({1})", Name, value
       ));
-      mDevice.velux(this, clamp(value));
+      mDevice.SetPosition(this, clamp(value));
     }
 
     public override void setTiltOpen() {
@@ -439,7 +438,7 @@ namespace SOLNOTEC.Devices {
       ));
       // Tilt requests on nodes without tilt are logged and then dropped.
       if (hasTilt) {
-        mDevice.veluxTilt(this, 1.0);
+        mDevice.SetTilt(this, 1.0);
       }
     }
 
@@ -448,7 +447,7 @@ namespace SOLNOTEC.Devices {
         "VeluxNode('{0}').setTiltClose() [hasTilt = {1}]", Name, hasTilt
       ));
       if (hasTilt) {
-        mDevice.veluxTilt(this, 0.0);
+        mDevice.SetTilt(this, 0.0);
       }
     }
 
@@ -458,7 +457,7 @@ namespace SOLNOTEC.Devices {
         Name, value, hasTilt
       ));
       if (hasTilt) {
-        mDevice.veluxTilt(this, clamp(value));
+        mDevice.SetTilt(this, clamp(value));
       }
     }
   }

@@ -69,8 +69,8 @@ namespace SOLNOTEC.Devices {
 
     public override void setPress() {
       onConsole?.Invoke("VeluxScene('" + Name + "').setPress()");
-      // A press changes no state here; the device overload that takes a scene handles it.
-      mDevice.velux(this);
+      // A press changes no state here; the device's Activate handles it.
+      mDevice.Activate(this);
     }
   }
 }
