@@ -9,10 +9,10 @@ using System.Collections.Generic;
 
 namespace SOLNOTEC.Support {
   public class SOLNOTECSlip {
-    public const byte cEnd = 0xC0;
-    public const byte cEsc = 0xDB;
-    public const byte cEscEnd = 0xDC;
-    public const byte cEscEsc = 0xDD;
+    private const byte cEnd = 0xC0;
+    private const byte cEsc = 0xDB;
+    private const byte cEscEnd = 0xDC;
+    private const byte cEscEsc = 0xDD;
 
     public Action<byte[]> onFrame;
 

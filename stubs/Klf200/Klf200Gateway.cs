@@ -225,14 +225,11 @@ namespace Klf200 {
       }
     }
 
-    private List<Klf200Node> nodes() {
-      lock (mNodes) {
-        return new List<Klf200Node>(mNodes.Values);
-      }
-    }
-
     private void listNodes(SslStream client) {
-      List<Klf200Node> nodes = this.nodes();
+      List<Klf200Node> nodes;
+      lock (mNodes) {
+        nodes = new List<Klf200Node>(mNodes.Values);
+      }
       send(client, VeluxCommand.GetAllNodesCfm, new byte[] { (byte)((nodes.Count > 0) ? 0 : 1), (byte)nodes.Count });
       foreach (Klf200Node node in nodes) {
         byte[] data = new byte[124];
@@ -317,11 +314,12 @@ namespace Klf200 {
     }
 
     private void activateScene(SslStream client, byte[] data) {
-      string name = null;
-      bool known = data.Length >= 6 && mScenes.TryGetValue(data[4], out name);
-      send(client, VeluxCommand.ActivateSceneCfm, new byte[] {
-        (byte)(known ? 0 : 2), (data.Length >= 2) ? data[0] : (byte)0, (data.Length >= 2) ? data[1] : (byte)0
-      });
+      if (data.Length < 6) {
+        send(client, VeluxCommand.ErrorNtf, new byte[] { 0x01 });
+        return;
+      }
+      bool known = mScenes.TryGetValue(data[4], out string name);
+      send(client, VeluxCommand.ActivateSceneCfm, new byte[] { (byte)(known ? 0 : 2), data[0], data[1] });
       if (known) {
         onLog?.Invoke(string.Format("scene {0} '{1}' activated", data[4], name));
       }
