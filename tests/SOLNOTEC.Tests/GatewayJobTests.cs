@@ -3,6 +3,7 @@
  * library reports and what reached the stand-in.
  */
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -140,6 +141,28 @@ namespace SOLNOTEC.Tests {
         Assert.False(rig.Velux.isOnline);
         Assert.DoesNotContain(rig.Velux.Nodes, node => node.isAvailable);
         Assert.DoesNotContain(rig.Velux.Scenes, scene => scene.isAvailable);
+      }
+    }
+
+    [Fact]
+    public void SetConsoleHandsTheConsoleToNodesAndScenesAndNullTakesItBack() {
+      using (Rig rig = linked()) {
+        List<string> lines = new List<string>();
+        Func<string[]> copy = () => { lock (lines) { return lines.ToArray(); } };
+        VeluxNode node = rig.Node(2);
+        rig.Velux.setConsole(line => { lock (lines) { lines.Add(line); } });
+        node.setClose();
+        rig.Velux.Scenes[1].setPress();
+        Assert.True(rig.Wait(() =>
+          node.state == SOLNOTECMoveState.closed && rig.Seen("gateway scene 1 'Night' activated").Count == 1
+        ));
+        Assert.Contains("VeluxNode('Shutter').setClose()", copy());
+        Assert.Contains("VeluxScene('Night').setPress()", copy());
+
+        rig.Velux.setConsole(null);
+        node.setOpen();
+        Assert.True(rig.Wait(() => node.state == SOLNOTECMoveState.open));
+        Assert.DoesNotContain(copy(), line => line.Contains("setOpen") || line.Contains("Shutter = 1"));
       }
     }
 
