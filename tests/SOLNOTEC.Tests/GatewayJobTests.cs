@@ -3,7 +3,7 @@
  * library reports and what reached the stand-in.
  */
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -147,22 +147,21 @@ namespace SOLNOTEC.Tests {
     [Fact]
     public void SetConsoleHandsTheConsoleToNodesAndScenesAndNullTakesItBack() {
       using (Rig rig = linked()) {
-        List<string> lines = new List<string>();
-        Func<string[]> copy = () => { lock (lines) { return lines.ToArray(); } };
+        ConcurrentQueue<string> lines = new ConcurrentQueue<string>();
         VeluxNode node = rig.Node(2);
-        rig.Velux.setConsole(line => { lock (lines) { lines.Add(line); } });
+        rig.Velux.setConsole(lines.Enqueue);
         node.setClose();
         rig.Velux.Scenes[1].setPress();
         Assert.True(rig.Wait(() =>
           node.state == SOLNOTECMoveState.closed && rig.Seen("gateway scene 1 'Night' activated").Count == 1
         ));
-        Assert.Contains("VeluxNode('Shutter').setClose()", copy());
-        Assert.Contains("VeluxScene('Night').setPress()", copy());
+        Assert.Contains("VeluxNode('Shutter').setClose()", lines);
+        Assert.Contains("VeluxScene('Night').setPress()", lines);
 
         rig.Velux.setConsole(null);
         node.setOpen();
         Assert.True(rig.Wait(() => node.state == SOLNOTECMoveState.open));
-        Assert.DoesNotContain(copy(), line => line.Contains("setOpen") || line.Contains("Shutter = 1"));
+        Assert.DoesNotContain(lines, line => line.Contains("setOpen") || line.Contains("Shutter = 1"));
       }
     }
 
