@@ -319,19 +319,24 @@ namespace SOLNOTEC.Devices
                     onConsole = onConsole, onException = onException,
                 };
                 tcp.onRx = _slip.add;     // whole frames only, never a raw byte count
+                bool dropped = false;     // this socket has disconnected, so its next connect is a reconnect
                 // This runs whenever the socket connects, and starting the queue here is what lets
-                // queued unsolicited frames reach Push.
+                // queued unsolicited frames reach Push.  Link logs in after the first connect; a
+                // reconnect comes on the socket's receive thread, which the answers need, so the
+                // login runs again on a timer thread.
                 tcp.onConnected = () =>
                 {
                     onConsole?.Invoke("CPLLCVELUX::Link() connected");
                     isLinked = true;
                     _queue?.Start();
+                    if (dropped) lock (_linkLock) if (tcp == _tcp) { _retry?.Dispose(); _retry = new SOLNOTECTimer(() => Login(tcp), 0, false, true); }
                 };
                 // The handler captures this tcp, so Offline can ignore a disconnect from a socket
                 // that is no longer _tcp.
                 tcp.onDisconnected = () =>
                 {
                     onConsole?.Invoke("CPLLCVELUX::Link() disconnected");
+                    dropped = true;
                     Offline(tcp);
                 };
                 lock (_linkLock)

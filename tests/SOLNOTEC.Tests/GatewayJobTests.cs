@@ -7,6 +7,7 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.Devices;
 using Xunit;
@@ -38,6 +39,15 @@ namespace SOLNOTEC.Tests {
         Assert.Equal(0.5, roof.tilt);
         Assert.Equal(0.5, rig.Node(2).position);
         Assert.Equal("Night", rig.Velux.Scenes[1].Name);
+
+        // The gateway drops the link and comes back: the socket connects again on its own, and
+        // the link logs in and lists once more.
+        int port = rig.Gateway.Port;
+        rig.Gateway.Dispose();
+        Assert.True(rig.Wait(() => !rig.Velux.isReady && !roof.isAvailable));
+        rig.Gateway.Start(port);
+        Thread.Sleep(TimeSpan.FromSeconds(SOLNOTECVelux.cReconnectSeconds));
+        Assert.True(rig.Wait(() => rig.Velux.isReady && roof.isAvailable));
       }
     }
 
