@@ -329,7 +329,13 @@ namespace SOLNOTEC.Devices
                     onConsole?.Invoke("CPLLCVELUX::Link() connected");
                     isLinked = true;
                     _queue?.Start();
-                    if (dropped) lock (_linkLock) if (tcp == _tcp) { _retry?.Dispose(); _retry = new SOLNOTECTimer(() => Login(tcp), 0, false, true); }
+                    if (!dropped) return;
+                    lock (_linkLock)
+                    {
+                        if (tcp != _tcp) return;     // relinked meanwhile - the new link logs in itself
+                        _retry?.Dispose();
+                        _retry = new SOLNOTECTimer(() => Login(tcp), 0, false, true);
+                    }
                 };
                 // The handler captures this tcp, so Offline can ignore a disconnect from a socket
                 // that is no longer _tcp.
