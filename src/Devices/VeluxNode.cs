@@ -214,13 +214,13 @@ namespace SOLNOTEC.Devices {
       string name,
       int variation,
       int placement,
-      bool active,
+      bool lowPower,
       string serialNumber
     ) {
       onConsole?.Invoke(string.Format(
         "VeluxNode.configure({0}, Type = {1}, Name = '{2}', "
-          + "Variation = {3}, Placement = {4}, Active = {5}, SN = '{6}')",
-        NodeID, type, name, variation, placement, active, serialNumber
+          + "Variation = {3}, Placement = {4}, LowPower = {5}, SN = '{6}')",
+        NodeID, type, name, variation, placement, lowPower, serialNumber
       ));
 
       SOLNOTECCoverCat category;
@@ -234,7 +234,7 @@ namespace SOLNOTEC.Devices {
       nodeType(type);
       this.variation(variation);
       this.placement(placement);
-      this.lowPower(active);
+      this.lowPower(lowPower);
       // The rain-sensor flag is true only for type 0x101.
       rain(type == 0x101);
 
