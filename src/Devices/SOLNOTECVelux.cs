@@ -662,7 +662,7 @@ namespace SOLNOTEC.Devices
 
             byte[]  buf = new byte[4];     // seconds past the Unix epoch - the only request field
             // The cast drops fractional seconds, so 100.9 seconds past the epoch is sent as 100.
-            VeluxFrame.put32(buf, 0, (uint)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds);
+            VeluxFrame.put32(buf, 0, (uint)(DateTime.UtcNow - DateTime.UnixEpoch).TotalSeconds);
             Request(cSetUtcReq, buf, cSetUtcCfm, cRequestSeconds, tcp);
         }
 
@@ -936,7 +936,7 @@ namespace SOLNOTEC.Devices
             byte[]  buf = new byte[66];
             VeluxFrame.put16(buf, 0, NextTransactionId());
             buf[2] = 1;     // command originator
-            buf[3] = 3;     // priority level
+            buf[3] = cPriority;     // priority level
             buf[4] = 0;     // main parameter active
 
             // For index 1 to 8, one bit in byte 5 is set, counting down from the top bit: index 1
@@ -1004,7 +1004,7 @@ namespace SOLNOTEC.Devices
                 byte[]  buf = new byte[6];
                 VeluxFrame.put16(buf, 0, NextTransactionId());
                 buf[2] = 1;     // command originator
-                buf[3] = 3;     // priority level
+                buf[3] = cPriority;     // priority level
                 // The scene ID is sent as a single byte.
                 buf[4] = (byte)scene.SceneID;
                 buf[5] = 0;     // velocity
