@@ -411,7 +411,7 @@ namespace SOLNOTEC.Devices
             // the same time, since both use _listed and the listing lists.
             lock (_establishLock)
             {
-                int     rc;
+                int     generation;
                 byte[]  rsp;
 
                 try
@@ -424,7 +424,7 @@ namespace SOLNOTEC.Devices
                         if (_disposed || tcp != _tcp) return null;
                         if (_loginRejected) return false;
                         if (_ready) return true;
-                        rc = _generation;
+                        generation = _generation;
                     }
 
                     // The password is sent to this pinned tcp; a missing confirmation returns
@@ -471,7 +471,7 @@ namespace SOLNOTEC.Devices
                         // If UnLink or Offline changed the generation during discovery, the
                         // results belong to a dead socket and are dropped; otherwise ready, online
                         // and the keep-alive timer are set together under the lock.
-                        if (_disposed || tcp != _tcp || rc != _generation) { onConsole?.Invoke("CPLLCVELUX::Establish() link obsolete - discarding"); return null; }
+                        if (_disposed || tcp != _tcp || generation != _generation) { onConsole?.Invoke("CPLLCVELUX::Establish() link obsolete - discarding"); return null; }
                         _ready   = true;
                         isOnline = true;
                         _keepAlive?.Dispose();
@@ -508,7 +508,7 @@ namespace SOLNOTEC.Devices
                 if (entry.Length < 99) continue;
                 byte    nodeId  = entry[0];
                 string  name    = VeluxFrame.text(entry, 4, 64);
-                ushort  orderId = VeluxFrame.u16(entry, 69);
+                ushort  nodeType = VeluxFrame.u16(entry, 69);
                 // The 8 bytes at offset 76 become a 16-digit hex string; for example, bytes 12 AB
                 // 00 00 00 00 00 01 give "12AB000000000001".
                 string  serial  = BitConverter.ToString(entry, 76, 8).Replace("-", string.Empty);
@@ -526,9 +526,9 @@ namespace SOLNOTEC.Devices
 
                 // When configure returns false the node is skipped: a new node never enters the map,
                 // and an existing one stays out of keep, so it is taken offline below.
-                if (!node.configure(orderId, name, entry[73], entry[3], entry[74] == 1, serial))
+                if (!node.configure(nodeType, name, entry[73], entry[3], entry[74] == 1, serial))
                 {
-                    onConsole?.Invoke(string.Format("CPLLCVELUX::Refresh({0}) skipping node {1} '{2}' order id {3}", "FuncName", nodeId, name, orderId));
+                    onConsole?.Invoke(string.Format("CPLLCVELUX::Refresh({0}) skipping node {1} '{2}' order id {3}", "FuncName", nodeId, name, nodeType));
                     continue;
                 }
                 node.Address = _host;
@@ -826,9 +826,9 @@ namespace SOLNOTEC.Devices
             // The first byte is the entry count, and each entry is 65 bytes: an ID byte, then a
             // 64-byte name. A count of 2 puts entries at offsets 1 and 66 and needs at least 131
             // bytes; the loop stops early if the data is shorter.
-            int     chunk = data[0];
+            int     count = data[0];
             lock (_sceneList)
-                for (int i = 0; i < chunk && 1 + i * 65 + 65 <= data.Length; i++)
+                for (int i = 0; i < count && 1 + i * 65 + 65 <= data.Length; i++)
                 {
                     int pos = 1 + i * 65;
                     _sceneList.Add(new KeyValuePair<int, string>(data[pos], VeluxFrame.text(data, pos + 1, 64)));

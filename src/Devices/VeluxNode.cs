@@ -279,13 +279,13 @@ namespace SOLNOTEC.Devices {
     internal bool ingest(
       int operatingState,
       ushort main,
-      ushort functionalMain,
+      ushort target,
       ushort tilt
     ) {
       onConsole?.Invoke(string.Format(
         "VeluxNode.ingest({0}, Type = 0x{1:X4}, Main = 0x{2:X4}, "
           + "Functional = 0x{3:X4}, Tilt = 0x{4:X4})",
-        Name, operatingState, main, functionalMain, tilt
+        Name, operatingState, main, target, tilt
       ));
 
       // State, position, tilt and availability are captured as text, and the return compares them
@@ -295,7 +295,7 @@ namespace SOLNOTEC.Devices {
       );
       // Both values go through open(), so raw values above cMax become -1.0 and are skipped below.
       double mainOpen = VeluxFrame.open(main);
-      double targetOpen = VeluxFrame.open(functionalMain);
+      double targetOpen = VeluxFrame.open(target);
 
       nodeState(operatingState);
       // Any report marks the node available, even when its position is out of range.
