@@ -92,7 +92,7 @@ namespace SOLNOTEC.Devices {
         return false;
       }
 
-      command = (ushort)(((ushort)frame[2] << 8) | frame[3]);
+      command = (ushort)((frame[2] << 8) | frame[3]);
       // Data is everything between the command and the checksum; a 5-byte frame yields an empty
       // array, not null.
       data = new byte[frame.Length - 5];
@@ -187,7 +187,7 @@ namespace SOLNOTEC.Devices {
         open = 1.0;
       }
       // Clamped, then inverted: 0.25 open gives 0.75 × 51200 = 38400 (0x9600).
-      return (ushort)Math.Round((1.0 - open) * (double)cMax);
+      return (ushort)Math.Round((1.0 - open) * cMax);
     }
 
     public static ushort rawTilt(double open) {
