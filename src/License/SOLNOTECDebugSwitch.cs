@@ -35,7 +35,7 @@ namespace SOLNOTEC.License {
     private SOLNOTECFileFlag mSwitch;
     private SOLNOTECFileFlag mDebugSwitch;
     private SOLNOTECPolling mPolling;
-    private bool mAlwaysOn;
+    private bool mAlsoOn;
     private bool mDisposed;
     private SOLNOTECLogger mLogger = new SOLNOTECLogger();
     private string mDriverVersion = "[0.0.0]";
@@ -119,7 +119,7 @@ namespace SOLNOTEC.License {
       mDebugSwitch = new SOLNOTECFileFlag("license", "debug");
 
       foreach (SOLNOTECFileFlag flag in new[] { mSwitch, mDebugSwitch }) {
-        flag.onException = consoleException;
+        flag.onException = flagException;
         // A flag change goes to guardOn(bool), which ignores the value and recomputes from every
         // source.
         flag.onChanged = guardOn;
@@ -133,9 +133,9 @@ namespace SOLNOTEC.License {
 
       mPolling = new SOLNOTECPolling();
       mPolling.lowPriority = false;
-      // A poller exception goes to guardOn(string, Exception), which only forwards it to
+      // A poller exception goes to pollingException, which only forwards it to
       // onException.
-      mPolling.onException = guardOn;
+      mPolling.onException = pollingException;
       mPolling.onTimedout = pollingManual;
       mPolling.Start(30);
       // One immediate poll means a callback that is already true takes effect without waiting for
@@ -158,11 +158,11 @@ namespace SOLNOTEC.License {
         }
       }
       // Only a change in alsoOn's result leads to a recompute, not every poll.
-      if (value == mAlwaysOn) {
+      if (value == mAlsoOn) {
         return;
       }
 
-      mAlwaysOn = value;
+      mAlsoOn = value;
       guardOn();
     }
 
@@ -179,7 +179,7 @@ namespace SOLNOTEC.License {
       bool newOn;
 
       lock (mLockOn) {
-        newOn = mAtStart || mAlwaysOn
+        newOn = mAtStart || mAlsoOn
              || ((mSwitch != null) && mSwitch.isSet)
              || ((mDebugSwitch != null) && mDebugSwitch.isSet);
 
@@ -217,7 +217,7 @@ namespace SOLNOTEC.License {
       }
     }
 
-    private void consoleException(string reason, Exception x) {
+    private void flagException(string reason, Exception x) {
       if (onException != null) {
         onException(reason, x);
       }
@@ -227,7 +227,7 @@ namespace SOLNOTEC.License {
       guardOn();
     }
 
-    private void guardOn(string reason, Exception x) {
+    private void pollingException(string reason, Exception x) {
       if (onException != null) {
         onException(reason, x);
       }
