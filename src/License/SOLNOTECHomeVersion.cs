@@ -71,20 +71,20 @@ namespace SOLNOTEC.License {
       try {
         string response = string.Empty;
         bool done = CrestronConsole.SendControlSystemCommand("ver", ref response);
-        Match on = getVersion(response);
+        Match match = getVersion(response);
         onConsole?.Invoke(string.Format(
           "SOLNOTECHomeVersion.getVersion() done = {0}, matched = {1}",
-          done, on.Success
+          done, match.Success
         ));
         // With no match, mVersion stays empty, so a later call tries again.
-        if (!on.Success) {
+        if (!match.Success) {
           return;
         }
         // Major and minor are compared as integers, so "3.10" counts as newer than "3.9".
-        mMajor = int.Parse(on.Groups[2].Value);
-        mMinor = int.Parse(on.Groups[3].Value);
+        mMajor = int.Parse(match.Groups[2].Value);
+        mMinor = int.Parse(match.Groups[3].Value);
         // mVersion is set last, so a parse exception leaves it empty and a later call retries.
-        mVersion = on.Groups[1].Value;
+        mVersion = match.Groups[1].Value;
       } catch (Exception x) {
         if (onException != null) {
           onException("SOLNOTECHomeVersion.getVersion", x);
@@ -94,19 +94,19 @@ namespace SOLNOTEC.License {
 
     private static Match getVersion(string text) {
       onConsole?.Invoke("SOLNOTECHomeVersion.getVersion(text)");
-      Match on = Match.Empty;
+      Match match = Match.Empty;
       // The markers are tried in order and the first match wins; group 1 is the whole
       // "major.minor", and groups 2 and 3 are its parts.
       foreach (string marker in new[]{ "'CP4:", "'CH5" }) {
-        on = Regex.Match(
+        match = Regex.Match(
           text ?? string.Empty,
           Regex.Escape(marker) + "[^|]+\\| OS ((\\d+)\\.(\\d+))"
         );
-        if (on.Success) {
+        if (match.Success) {
           break;
         }
       }
-      return on;
+      return match;
     }
   }
 }
